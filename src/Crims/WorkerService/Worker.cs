@@ -498,12 +498,14 @@ namespace Rallelor.TMS.Crims.WorkerService
 
                 if (folders.Length > 0)
                 {
-                    string currentPath = "";
+                    // null until the first segment; an absolute path's first segment is empty,
+                    // so the next one is joined to the root.
+                    string currentPath = null;
                     foreach (string folder in folders)
                     {
                         try
                         {
-                            currentPath = currentPath.Length > 0 ? (currentPath + Helper.Helper.Config.Seperator + folder) : folder;
+                            currentPath = currentPath != null ? (currentPath + Helper.Helper.Config.Seperator + folder) : folder;
                             if (!Directory.Exists(currentPath))
                             {
                                 Directory.CreateDirectory(currentPath);
