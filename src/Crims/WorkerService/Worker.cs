@@ -19,6 +19,7 @@ namespace Rallelor.TMS.Crims.WorkerService
     public class Worker : BackgroundService
     {
         private readonly ILogger<Worker> _logger;
+        private static readonly object LogLock = new object();
         
         /// <summary>
         /// To intiliazse the condtructor
@@ -320,9 +321,8 @@ namespace Rallelor.TMS.Crims.WorkerService
                 var Entry = System.Net.Dns.GetHostByName(HostName);
                 var ipArr = Entry.AddressList;
                 mem.Descriptiondetails = System.Environment.MachineName;
-                // Takes the second address the host name resolves to. With fewer than two, the
-                // exception is caught below and no row is written.
-                mem.ipaddress = ipArr[1].ToString();
+                // Takes the second address the host name resolves to, or the only one.
+                mem.ipaddress = ipArr[Math.Min(1, ipArr.Length - 1)].ToString();
                 mem.type = "Server";
                 mem.operatingSystem = "Window";
                 mem.datetime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -363,7 +363,7 @@ namespace Rallelor.TMS.Crims.WorkerService
                 string memorydetails(string Command)
                 {
                     string result = "";
-                    Process process = new Process()
+                    using Process process = new Process()
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -435,6 +435,8 @@ namespace Rallelor.TMS.Crims.WorkerService
         {
             string LogPath = string.Empty;
             string LogHeader = string.Empty;
+            // One writer at a time, so the two worker threads neither truncate nor overwrite each other's lines.
+            lock (LogLock)
             try
             {
                 string actionName = "";
@@ -463,8 +465,7 @@ namespace Rallelor.TMS.Crims.WorkerService
                     fs.Close();
                 }
 
-                // FileShare.ReadWrite lets the two worker threads, and outside readers, open the
-                // file while another writer has it.
+                // FileShare.ReadWrite lets outside readers open the file while it is written.
                 using (FileStream file = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
                     StreamWriter LogFileWriter = new StreamWriter(file);
@@ -574,7 +575,7 @@ namespace Rallelor.TMS.Crims.WorkerService
             catch (Exception e)
             {
                 WriteLog(" Caused Exception While Connection- " + e, false, 0);
-                WriteLog(e.ToString(), true, 0);
+                WriteLog(e.ToString(), false, 0);
             }
 
 
