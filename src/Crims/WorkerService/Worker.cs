@@ -61,7 +61,7 @@ namespace Rallelor.TMS.Crims.WorkerService
         {
              // The Spacethread setting gives the minutes between passes of this loop. A missing
              // value converts to 0, and the loop then repeats without pausing.
-             int tempKillThreadDuration = Convert.ToInt32((Helper.Helper.Config.Spacethreed));
+             int tempSpaceThreadDuration = Convert.ToInt32((Helper.Helper.Config.Spacethreed));
             while (true)
             {
 
@@ -89,7 +89,7 @@ namespace Rallelor.TMS.Crims.WorkerService
                 }
 
                 // Every x Min
-                Thread.Sleep(TimeSpan.FromMinutes(tempKillThreadDuration));
+                Thread.Sleep(TimeSpan.FromMinutes(tempSpaceThreadDuration));
             }
 
         }
@@ -106,9 +106,9 @@ namespace Rallelor.TMS.Crims.WorkerService
             while (true)
             {
                 //convert string to int32 using convert method
-                var tempSpaceThreadDuration = Convert.ToInt32((Helper.Helper.Config.timeinterval));
+                var tempTimeInterval = Convert.ToInt32((Helper.Helper.Config.timeinterval));
                 //Kill ProcessThread 
-                KillSleepingConnections(tempSpaceThreadDuration);
+                KillSleepingConnections(tempTimeInterval);
 
 
 
@@ -129,10 +129,10 @@ namespace Rallelor.TMS.Crims.WorkerService
             {
                 // path stores the path of the folder whose files
                 // are deleted after certain time
-                string[] directory = Directory.GetFiles(path);
+                string[] files = Directory.GetFiles(path);
 
 
-                foreach (string filename in directory)
+                foreach (string filename in files)
                 {
                     // Create an object of class FileInfo of System.IO namespace for
                     // getting details like Name, Date created etc for the particular file
@@ -205,7 +205,7 @@ namespace Rallelor.TMS.Crims.WorkerService
                 while (read.Read())
                 {
                     int id = Convert.ToInt32(read["Id"].ToString());
-                    string query = read["Command"].ToString();
+                    string command = read["Command"].ToString();
 
                     int expiration = Convert.ToInt32(read["Time"].ToString()
                         );
@@ -214,12 +214,12 @@ namespace Rallelor.TMS.Crims.WorkerService
                     string host = read["Host"].ToString();
                     // While SHOW PROCESSLIST runs, this connection's own row shows Command
                     // "Query", not "Sleep", so it never matches.
-                    if ((query == "Sleep") && (expiration >= iMinSecondsToExpire)
+                    if ((command == "Sleep") && (expiration >= iMinSecondsToExpire)
                         && (id > 0) && (Database == currentDb))
                     {
                         sleepingIds.Add(id);
                         sleepingIdsAndDbs.Add(Database + "/" + expiration.ToString()
-                            + "/" + query + "/" +
+                            + "/" + command + "/" +
                             host.Split(":")[0]);
 
 
@@ -360,7 +360,7 @@ namespace Rallelor.TMS.Crims.WorkerService
 
                 // Runs a configured shell command and returns its stdout. The command sits inside
                 // double quotes for bash -c, so it must not contain unescaped double quotes.
-                string memorydetails(string Command)
+                string runCommand(string Command)
                 {
                     string result = "";
                     using Process process = new Process()
@@ -386,12 +386,12 @@ namespace Rallelor.TMS.Crims.WorkerService
                 }
 
 
-                string count = memorydetails(Helper.Helper.Config.TotalCount);
-                string totalsize = memorydetails(Helper.Helper.Config.Total);
-                string used = memorydetails(Helper.Helper.Config.Used);
-                string availablesize = memorydetails(Helper.Helper.Config.Avilable);
-                string pcName=memorydetails(Helper.Helper.Config.PCName);
-                string ipaddress = memorydetails(Helper.Helper.Config.Ipaddress);
+                string count = runCommand(Helper.Helper.Config.TotalCount);
+                string totalsize = runCommand(Helper.Helper.Config.Total);
+                string used = runCommand(Helper.Helper.Config.Used);
+                string availablesize = runCommand(Helper.Helper.Config.Avilable);
+                string pcName=runCommand(Helper.Helper.Config.PCName);
+                string ipaddress = runCommand(Helper.Helper.Config.Ipaddress);
                 // TotalCount must parse as a whole number. Each of the three outputs needs at
                 // least that many newline-separated numeric lines, or the pass throws and is
                 // logged.
