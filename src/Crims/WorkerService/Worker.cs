@@ -61,7 +61,7 @@ namespace Rallelor.TMS.Crims.WorkerService
         {
              // The Spacethread setting gives the minutes between passes of this loop. A missing
              // value converts to 0, and the loop then repeats without pausing.
-             int tempSpaceThreadDuration = Convert.ToInt32((Helper.Helper.Config.Spacethreed));
+             int tempSpaceThreadDuration = Convert.ToInt32(Helper.Helper.Config.Spacethreed);
             while (true)
             {
 
@@ -101,12 +101,12 @@ namespace Rallelor.TMS.Crims.WorkerService
         {
             // The Killthread setting sets the pause in minutes. The timeinterval setting sets the
             // idle threshold in seconds, because the processlist Time column counts seconds.
-            int tempKillThreadDuration = Convert.ToInt32((Helper.Helper.Config.Killthreed));
+            int tempKillThreadDuration = Convert.ToInt32(Helper.Helper.Config.Killthreed);
             // loop in background
             while (true)
             {
                 //convert string to int32 using convert method
-                var tempTimeInterval = Convert.ToInt32((Helper.Helper.Config.timeinterval));
+                var tempTimeInterval = Convert.ToInt32(Helper.Helper.Config.timeinterval);
                 //Kill ProcessThread 
                 KillSleepingConnections(tempTimeInterval);
 
@@ -307,8 +307,8 @@ namespace Rallelor.TMS.Crims.WorkerService
                         // Bytes divided by 1048576 gives MB. For example, 536870912000 bytes
                         // becomes 512000.
                         driveDetials.driveUsedSize = Math.Round((drive.TotalSize - drive.TotalFreeSpace) / 1048576.00, 2);
-                        driveDetials.driveTotalsize = Math.Round((drive.TotalSize) / 1048576.00, 2);
-                        driveDetials.driveAvailableSize = Math.Round((drive.TotalFreeSpace) / 1048576.00, 2);
+                        driveDetials.driveTotalsize = Math.Round(drive.TotalSize / 1048576.00, 2);
+                        driveDetials.driveAvailableSize = Math.Round(drive.TotalFreeSpace / 1048576.00, 2);
                         driveDetials.drivename = drive.Name;
                         assign(driveDetials);
 
@@ -433,8 +433,6 @@ namespace Rallelor.TMS.Crims.WorkerService
         /// <param name="OpertionType"></param>
         public static void WriteLog(string message, bool IsSuccess = true, int OpertionType = 0)
         {
-            string LogPath = string.Empty;
-            string LogHeader = string.Empty;
             // One writer at a time, so the two worker threads neither truncate nor overwrite each other's lines.
             lock (LogLock)
             try
@@ -455,14 +453,12 @@ namespace Rallelor.TMS.Crims.WorkerService
                 // Files are named by hour, 0 to 23, so each hour of a day gets its own file, such
                 // as 14.txt.
                 string filePath = CreateDirctoryWithDate + Helper.Helper.Config.Seperator +DateTime.Now.Hour.ToString() + ".txt";
-                FileStream fs = null;
                 if (!File.Exists(filePath))
                 {
-                    using (fs = File.Create(filePath))
+                    using (File.Create(filePath))
                     {
 
                     }
-                    fs.Close();
                 }
 
                 // FileShare.ReadWrite lets outside readers open the file while it is written.
@@ -516,9 +512,8 @@ namespace Rallelor.TMS.Crims.WorkerService
                     }
                 }
             }
-            catch (Exception ex)
+            catch
             {
-                string text = ex.Message;
             }
         }
 
@@ -548,8 +543,7 @@ namespace Rallelor.TMS.Crims.WorkerService
                     command.Transaction = transaction;
                     try
                     {
-                        string insertt = @query;
-                        command.CommandText = insertt;
+                        command.CommandText = query;
                         // Null strings are sent as empty strings. On Linux, remark is never set,
                         // so Remarks is always stored empty.
                         command.Parameters.AddWithValue("@Type", details.type ?? string.Empty);
